@@ -127,7 +127,6 @@ namespace CIUFirmwareTool.Tests
         {
             using (var run = CiuWithCards())
             {
-
                 var result = run.Run(arguments);
 
                 Assert.Equal(100, result.ExitCode);
@@ -149,7 +148,6 @@ namespace CIUFirmwareTool.Tests
         {
             using (var run = CiuWithCards())
             {
-
                 var result = run.Run(arguments);
 
                 Assert.Equal(100, result.ExitCode);
@@ -166,7 +164,6 @@ namespace CIUFirmwareTool.Tests
         {
             using (var run = CiuWithCards())
             {
-
                 var result = run.Run("-ip=" + Ip + " -firmware=f.fw " + card);
 
                 Assert.Contains(message, result.Output);
