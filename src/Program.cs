@@ -70,6 +70,7 @@ namespace CIUFirmwareTool
                 else
                 {
                     Console.WriteLine("Failed to detect Channel Card {0}.", channelCard);
+                    Environment.ExitCode = 100;
                 }
 
                 //
@@ -135,11 +136,11 @@ namespace CIUFirmwareTool
                 Console.WriteLine("Enumerated hardware.");
 
                 // Presence is tested by id alone, but the card is then picked by id and Channel 1.
-                // An id that exists only on other channels makes Single throw.
+                // An id that exists only on other channels is reported as not found.
                 if (device.LoCards.Where(x => x.Data.Id == ddsCard).Count() > 0)
                 {
                     // Now get the specific LO card
-                    var card = device.LoCards.Where(x => x.Data.Id == ddsCard && x.Data.Channel == 1).Single();
+                    var card = device.LoCards.Where(x => x.Data.Id == ddsCard && x.Data.Channel == 1).SingleOrDefault();
                     if (null != card)
                     {
                         // Check LO is a DDS
@@ -158,16 +159,19 @@ namespace CIUFirmwareTool
                         else
                         {
                             Console.WriteLine("LO Card {0} is not a DDS - cannot update firmware!.", ddsCard);
+                            Environment.ExitCode = 100;
                         }
                     }
                     else
                     {
                         Console.WriteLine("Failed to find LO Card {0}.", ddsCard);
+                        Environment.ExitCode = 100;
                     }
                 }
                 else
                 {
                     Console.WriteLine("Failed to detect LO Card {0}.", ddsCard);
+                    Environment.ExitCode = 100;
                 }
 
                 //
@@ -218,7 +222,7 @@ namespace CIUFirmwareTool
                 // A leading '-' or '/' marks a switch. The name is letters only and is split from
                 // the value by an optional '='. The value is only the leading run of characters in
                 // the value class, so anything after that run is dropped.
-                var regex = new Regex(@"[-\/]{1}(?<param>[A-Za-z]*)([=]?)(?<value>[A-Za-z\:0-9\.-_]*)");
+                var regex = new Regex(@"[-\/]{1}(?<param>[A-Za-z]*)([=]?)(?<value>[A-Za-z\:0-9\.-_\-]*)");
                 // UInt16.MaxValue means "not given", so a card id of 65535 can never be selected
                 // from the command line.
                 UInt16 channelCard = UInt16.MaxValue, ddsCard = UInt16.MaxValue;
@@ -252,7 +256,7 @@ namespace CIUFirmwareTool
                         {
                             case "channelcard":
                                 {
-                                    if (null != matches.Groups["value"])
+                                    if (!String.IsNullOrEmpty(matches.Groups["value"].Value))
                                     {
                                         if (!UInt16.TryParse(matches.Groups["value"].Value, out channelCard))
                                         {
@@ -269,7 +273,7 @@ namespace CIUFirmwareTool
                                 }
                             case "ddscard":
                                 {
-                                    if (null != matches.Groups["value"])
+                                    if (!String.IsNullOrEmpty(matches.Groups["value"].Value))
                                     {
                                         if (!UInt16.TryParse(matches.Groups["value"].Value, out ddsCard))
                                         {
@@ -286,7 +290,7 @@ namespace CIUFirmwareTool
                                 }
                             case "ip":
                                 {
-                                    if (null != matches.Groups["value"])
+                                    if (!String.IsNullOrEmpty(matches.Groups["value"].Value))
                                     {
                                         if (!IPAddress.TryParse(matches.Groups["value"].Value, out ipAddress))
                                         {
@@ -303,7 +307,7 @@ namespace CIUFirmwareTool
                                 }
                             case "firmware":
                                 {
-                                    if (null != matches.Groups["value"])
+                                    if (!String.IsNullOrEmpty(matches.Groups["value"].Value))
                                     {
                                         firmware = matches.Groups["value"].Value;
                                     }

@@ -36,9 +36,9 @@ namespace CIUFirmwareTool.Tests
             {
                 run.Card(Ip, "channel-1");
                 var card = run.Card(Ip, "channel-2");
-                var firmware = run.Firmware("field.fw");
+                var firmware = run.Firmware("field-image.fw");
 
-                var result = run.Run("-ip=" + Ip + " -channelCard=2 -firmware=field.fw");
+                var result = run.Run("-ip=" + Ip + " -channelCard=2 -firmware=field-image.fw");
 
                 Assert.Equal(0, result.ExitCode);
                 Assert.Contains("Firmware update complete", result.Output);
@@ -86,6 +86,7 @@ namespace CIUFirmwareTool.Tests
                 Assert.Equal(0, run.Run("-ip=" + Ip + " -ddsCard=1 -slug -firmware=dds.fw").ExitCode);
                 var result = run.Run("-ip=" + Ip + " -ddsCard=2 -carrier -firmware=dds.fw");
 
+                Assert.Equal(100, result.ExitCode);
                 Assert.Contains("LO Card 2 is not a DDS", result.Output);
                 Assert.Equal(firmware, File.ReadAllBytes(Path.Combine(dds, "carrier.bit")));
                 Assert.Equal(firmware, File.ReadAllBytes(Path.Combine(dds, "slug.bit")));
@@ -143,7 +144,6 @@ namespace CIUFirmwareTool.Tests
         [Theory]
         [InlineData("-ip=127.0.0.2 -channelCard=1 -firmware=f.fw", "CIUException")]
         [InlineData("-ip=127.0.0.1 -channelCard=1 -firmware=missing.fw", "FlashException")]
-        [InlineData("-ip=127.0.0.1 -ddsCard=3 -carrier -firmware=f.fw", "InvalidOperationException")]
         public void ExceptionsAreReportedWithExitCode100(String arguments, String exception)
         {
             using (var run = CiuWithCards())
@@ -160,12 +160,14 @@ namespace CIUFirmwareTool.Tests
         [Theory]
         [InlineData("-channelCard=2", "Failed to detect Channel Card 2.")]
         [InlineData("-ddsCard=2 -carrier", "Failed to detect LO Card 2.")]
-        public void CardsThatNoCardMatchesAreReported(String card, String message)
+        [InlineData("-ddsCard=3 -carrier", "Failed to find LO Card 3.")]
+        public void CardsThatNoCardMatchesAreReportedWithExitCode100(String card, String message)
         {
             using (var run = CiuWithCards())
             {
                 var result = run.Run("-ip=" + Ip + " -firmware=f.fw " + card);
 
+                Assert.Equal(100, result.ExitCode);
                 Assert.Contains(message, result.Output);
                 Assert.Empty(run.Images());
             }
