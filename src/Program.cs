@@ -144,7 +144,7 @@ namespace CIUFirmwareTool
                     if (null != card)
                     {
                         // Check LO is a DDS
-                        if(card.SupportedLO.Contains(Keysight.UXM.Platform.CIU.LoOscillator.ddssource))
+                        if(card.SupportedLO.Contains(LoOscillator.ddssource))
                         {
                             //
                             // Update the firmware
